@@ -394,14 +394,6 @@ namespace ChipControl
 			if (!_auto || _force || CCModifiedDevice())
 			{
 				_pc++;
-				// The first refresh after Init ends the initial scan: busy clears and the callback
-				// is unregistered.
-				if (_once)
-				{
-					IsCCBusy = false;
-					AutoUpdate = false;
-				}
-
 				_count = CCGetAllDevsByArray(_dda, _dda.Length);
 				if (_count > _dda.Length)	// to be safe, should never happen
 				{
@@ -500,6 +492,13 @@ namespace ChipControl
 				}
 				else
 					StatusText = string.Format("{0} {1}(s) found.", this.Count,DeviceName);
+				// The first refresh after Init ends the initial scan: once the list is refreshed,
+				// busy clears and the callback is unregistered.
+				if (_once)
+				{
+					IsCCBusy = false;
+					AutoUpdate = false;
+				}
 			}
 			else
 				StatusText = string.Format("{0} {1}(s) found.", this.Count, DeviceName);

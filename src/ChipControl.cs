@@ -375,6 +375,7 @@ namespace ChipControl
 			{
 				CCRegisterModifiedCallback(IntPtr.Zero);
 				cbf.Free();
+				_auto = false;
 			}
 			CCStopScan();
 			CCDeinit ();
@@ -428,10 +429,11 @@ namespace ChipControl
 						}
 						// The item being configured is never removed here, even when the scan
 						// lacks it; b records whether it is present again, which marks the
-						// configuration as done.
+						// configuration as done. Keeping it is no removal, so the pass can end.
 						if (ddr == _config)
 						{
 							b = !delete;
+							delete = false;
 						}
 						else if (delete)
 						{
@@ -467,8 +469,11 @@ namespace ChipControl
 					if (j >= 0) // already there, replace
 					{
 						// The replacement is built from the fresh scan record, so unsaved edits
-						// and IsDirty on the old item are dropped.
+						// and IsDirty on the old item are dropped. A selection moves to it.
+						bool selected = this[j] == _selectedItem;
 						this[j] = new_item;
+						if (selected)
+							SelectedItem = new_item;
 					}
 					else // not in the list, add
 					{

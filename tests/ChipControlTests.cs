@@ -101,12 +101,14 @@ namespace ChipControl.Tests
 			WriteDevices(Devices.Replace("127.0.0.13", "127.0.0.23"));
 
 			WaitFor(() => _cc[2].Ip == "127.0.0.23");
+			_cc.Dispose(); // and once more at the test's end
 		}
 
 		[Fact]
 		public void DevConfSendsTheEditAndCompletesOnTheRescan()
 		{
 			Scan();
+			_cc.Update(); // replaces every item, the selected one too
 			_cc.SelectedItem.Ip = "127.0.0.33";
 			Assert.True(_cc.SelectedItem.IsDirty);
 
@@ -119,6 +121,25 @@ namespace ChipControl.Tests
 			Assert.True(_cc.IsItemSelected);
 			Assert.Equal("127.0.0.33", _cc[2].Ip);
 			Assert.Contains(";127.0.0.33;", File.ReadAllText(_file));
+		}
+
+		[Fact]
+		public void DevConfWaitsWhileTheDeviceIsOutOfTheScan()
+		{
+			Scan();
+			_cc.DeviceFilter = "SC143"; // leaves the selected device, the last item, out
+
+			Assert.Equal(CC_CONFIGURE_DEVICE.RESULT_OK, _cc.DevConf("pw", ""));
+			try
+			{
+				WaitFor(() => _cc.StatusText == "2 device(s) found.");
+			}
+			finally
+			{
+				_cc.DeviceFilter = ".*"; // ends a refresh that would otherwise never end
+			}
+			Assert.True(_cc.IsCCBusy);
+			Assert.Equal(new uint[] { 1, 3 }, _cc.Select(d => d.Snr));
 		}
 
 		[Fact]

@@ -337,7 +337,7 @@ namespace ChipControl
 			}
 		}
 
-		int _pc = 0;
+		int _refreshCount = 0;
 		int _count = -1;
 		DevDataRecord[] _dda = new DevDataRecord[100];
 
@@ -394,14 +394,14 @@ namespace ChipControl
 			// forced or when the native side reports a modified device.
 			if (!_auto || _force || CCModifiedDevice())
 			{
-				_pc++;
+				_refreshCount++;
 				_count = CCGetAllDevsByArray(_dda, _dda.Length);
 				if (_count > _dda.Length)	// to be safe, should never happen
 				{
 					_count = _dda.Length;
 				}
 
-				bool b = false;
+				bool configFound = false;
 
 				bool delete = true;
 				// Removing an item invalidates the foreach enumerator, so each removal breaks out
@@ -410,7 +410,7 @@ namespace ChipControl
 				while (this.Count > 0 && delete)
 				{
 					// remove all the device that is not in the current list
-					foreach (DevDataItem ddr in this)
+					foreach (DevDataItem item in this)
 					{
 						delete = true;
 
@@ -421,23 +421,23 @@ namespace ChipControl
 								continue;
 							}
 							UInt32 snr = _dda[i].snr;
-							if (snr == ddr.Snr) // found
+							if (snr == item.Snr) // found
 							{
 								delete = false;
 								break;
 							}
 						}
 						// The item being configured is never removed here, even when the scan
-						// lacks it; b records whether it is present again, which marks the
-						// configuration as done. Keeping it is no removal, so the pass can end.
-						if (ddr == _config)
+						// lacks it; configFound records whether it is present again, which marks
+						// the configuration as done. Keeping it is no removal, so the pass can end.
+						if (item == _config)
 						{
-							b = !delete;
+							configFound = !delete;
 							delete = false;
 						}
 						else if (delete)
 						{
-							this.Remove(ddr);
+							this.Remove(item);
 							break;
 						}
 					}
@@ -453,13 +453,13 @@ namespace ChipControl
 
 					// see if record exists already
 					int j = -1;
-					foreach (DevDataItem ddr in this)
+					foreach (DevDataItem item in this)
 					{
 						// Existing entries are matched by physical address, while removal above
 						// matches by serial number.
-						if (ddr.Physicaladdress == _dda[i].physicaladdress)
+						if (item.Physicaladdress == _dda[i].physicaladdress)
 						{
-							j = this.IndexOf(ddr);
+							j = this.IndexOf(item);
 							break;
 						}
 					}
@@ -485,7 +485,7 @@ namespace ChipControl
 							SelectedItem = new_item;
 					}
 				}
-				if ((_config != null) & b)
+				if ((_config != null) & configFound)
 				{
 					AutoUpdate = false;
 					IsCCBusy = false;
@@ -621,19 +621,19 @@ namespace ChipControl
 
 		public string DevEnterHttp()
 		{
-			DevDataItem _selectedDevice = SelectedItem;
+			DevDataItem selectedDevice = SelectedItem;
 
-			if (_selectedDevice == null)
+			if (selectedDevice == null)
 				return null;
-			return _selectedDevice.buildUriString();
+			return selectedDevice.buildUriString();
 		}
 
 		public CC_CONFIGURE_DEVICE DevConf(String password, String username)
 		{
-			DevDataItem _selectedDevice = SelectedItem;
+			DevDataItem selectedDevice = SelectedItem;
 
 			// With no selection nothing is sent, and the method reports RESULT_OK.
-			if (_selectedDevice == null)
+			if (selectedDevice == null)
 				return CC_CONFIGURE_DEVICE.RESULT_OK;
 
 			AutoUpdate = false;
@@ -642,9 +642,9 @@ namespace ChipControl
 			CC_CONFIGURE_DEVICE result = CC_CONFIGURE_DEVICE.RESULT_FAILED;
 			// username must not be null. A non-empty user name selects the extended call.
 			if (username.Length > 0)
-				result = CCConfigureDeviceByDevDataRecord_Ext(_selectedDevice.Ddr, password, username);
+				result = CCConfigureDeviceByDevDataRecord_Ext(selectedDevice.Ddr, password, username);
 			else
-				result = CCConfigureDeviceByDevDataRecord(_selectedDevice.Ddr, password);
+				result = CCConfigureDeviceByDevDataRecord(selectedDevice.Ddr, password);
 
 			_config = null;
 
@@ -655,7 +655,7 @@ namespace ChipControl
 				// busy stays set until then.
 				case CC_CONFIGURE_DEVICE.RESULT_OK:
 				case CC_CONFIGURE_DEVICE.RESULT_NO_REPLY:
-					_config = _selectedDevice;
+					_config = selectedDevice;
 					AutoUpdate = true;
 					break;
 				case CC_CONFIGURE_DEVICE.INVALID_ARGUMENT:

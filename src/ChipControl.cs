@@ -416,7 +416,7 @@ namespace ChipControl
 
 						for (int i = 0; i < _count; i++)
 						{
-							if (!(IsVisible(_dda[i])))
+							if (!IsVisible(_dda[i]))
 							{
 								continue;
 							}
@@ -446,7 +446,7 @@ namespace ChipControl
 				// add or replace with a new item
 				for (int i = 0; i < _count; i++)
 				{
-					if (!(IsVisible(_dda[i])))
+					if (!IsVisible(_dda[i]))
 					{
 						continue;
 					}
@@ -485,7 +485,7 @@ namespace ChipControl
 							SelectedItem = new_item;
 					}
 				}
-				if ((_config != null) & configFound)
+				if (_config != null && configFound)
 				{
 					AutoUpdate = false;
 					IsCCBusy = false;
